@@ -104,6 +104,7 @@ namespace Veltano.PluManager
         UPDATE_PROGRESSBAR,
         UPDATE_STATUS,
         EXCEPTION,
+        SOCKET_EXCEPTION,
         ASK_PASSWORD,
         COMMUNCATION_SUCCESSFUL
     }
