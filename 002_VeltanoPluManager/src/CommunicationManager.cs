@@ -310,8 +310,8 @@ namespace Veltano.PluManager
 
 
         /// <summary>
-        /// This returns null when the registry key or its Serial value is missing. The Key field of
-        /// the returned device is left null.
+        /// This returns null when the registry key or its Serial value is missing. The stored key
+        /// is unprotected with the same entropy SetPairedDevice used.
         /// </summary>
         public static PairedDevice GetPairedDevice()
         {
@@ -330,6 +330,7 @@ namespace Veltano.PluManager
                 return null;
 
             byte[] encrypted_key = (byte[])softwareCompanyKey.GetValue(@"\Key");
+            device.Key = ProtectedData.Unprotect(encrypted_key, entropy, DataProtectionScope.CurrentUser);
 
             return device;
         }
@@ -349,6 +350,9 @@ namespace Veltano.PluManager
             {
                 return;
             }
+            softwareCompanyKey.SetValue(@"\Serial", value.SerialNumber, RegistryValueKind.Binary);
+            softwareCompanyKey.SetValue(@"\Key", ProtectedData.Protect(value.Key, entropy, DataProtectionScope.CurrentUser), RegistryValueKind.Binary);
+            softwareCompanyKey.Close();
         }
 
 
@@ -497,6 +501,9 @@ namespace Veltano.PluManager
                     case COMMUNICATION_COMMAND.GET_PLU_STATS:
                         GetPluStats(bg_worker_event_args);
                         break;
+                    case COMMUNICATION_COMMAND.GET_LISTS_INFO:
+                        GetListsInfo(bg_worker_event_args);
+                        break;
 
                     case COMMUNICATION_COMMAND.GET_ALL_PLU_ITEMS:
                         GetAllPluItems(bg_worker_event_args);
@@ -567,6 +574,7 @@ namespace Veltano.PluManager
                         break;
 
                     case COMMUNICATION_COMMAND.PAIRING_SESSION:
+                        StartPairingSession(bg_worker_event_args);
                         break;
                     case COMMUNICATION_COMMAND.ECHO_MESSAGE:
                         SendEchoMessage(bg_worker_event_args);
@@ -577,9 +585,11 @@ namespace Veltano.PluManager
                         break;
 
                     case COMMUNICATION_COMMAND.GET_ALL_PLU_DEP_TAX_ITEMS:
+                    case COMMUNICATION_COMMAND.DOWNLOAD_LISTS:
                         GetAllItems(bg_worker_event_args);
                         break;
                     case COMMUNICATION_COMMAND.SET_ALL_PLU_DEP_TAX_ITEMS:
+                    case COMMUNICATION_COMMAND.UPLOAD_LISTS:
                         SetAllItems(bg_worker_event_args);
                         break;
                     case COMMUNICATION_COMMAND.GET_FIRMWARE_INFO:
@@ -1590,10 +1600,43 @@ namespace Veltano.PluManager
 
         private void GetPluStats(DoWorkEventArgs bg_worker_event_args)
         {
-            // This always throws, so GET_PLU_STATS ends as a failed run via DoWork's handler.
-            System.NotImplementedException new_exception = new NotImplementedException();
-            throw new_exception;
+            try
+            {
+                GetPluStats();
+                bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
+            }
+            catch (Exception e)
+            {
+                SendFailedEvent(e, bg_worker_event_args);
+            }
+        }
 
+        /// <summary>
+        /// Fills the PLU part of ListsInfo: how many PLUs the register holds and the first and
+        /// last used one.
+        /// </summary>
+        private void GetPluStats()
+        {
+            long min, max, count, sold_min, sold_max, sold_count, plu_count;
+            m_communication.GetPluStats(out min, out max, out count, out sold_min, out sold_max, out sold_count, out plu_count);
+            m_list_info_struct.PluEntries = (int)plu_count;
+            m_list_info_struct.PluFirstUsedEntry = (int)min;
+            m_list_info_struct.PluLastUsedEntry = (int)max;
+        }
+
+        private void GetListsInfo(DoWorkEventArgs bg_worker_event_args)
+        {
+            try
+            {
+                m_list_info_struct.TaxEntries = m_communication.GetTaxEntryCount();
+                m_list_info_struct.DepartmentEntries = m_communication.GetDepartmentEntryCount();
+                GetPluStats();
+                bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
+            }
+            catch (Exception e)
+            {
+                SendFailedEvent(e, bg_worker_event_args);
+            }
         }
 
         private void m_bg_worker_ProgressChanged(object sender, ProgressChangedEventArgs progress_changed_event_args)
@@ -1717,7 +1760,17 @@ namespace Veltano.PluManager
             byte[] bytearray_512 = new byte[512];
             try
             {
-                ImageInfo(bg_worker_event_args);
+                Int32 image_width;
+                Int32 image_height;
+                m_communication.GetImageInfo(out image_width, out image_height);
+                // The mirror of ImageUpload: one bit per pixel, fetched in 512-byte chunks.
+                m_image_array = new byte[(image_width * image_height) / 8];
+                for (byte chunk_count = 0; chunk_count * m_receipt_image_chunk < m_image_array.Length; chunk_count++)
+                {
+                    m_communication.ImageDownload(out bytearray_512, chunk_count);
+                    Array.Copy(bytearray_512, 0, m_image_array, chunk_count * m_receipt_image_chunk,
+                        Math.Min(bytearray_512.Length, m_image_array.Length - chunk_count * m_receipt_image_chunk));
+                }
                 bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
             }
             catch (Exception e)
@@ -1933,7 +1986,7 @@ namespace Veltano.PluManager
                 UpdateProgressBar(progress);
 
 
-                UInt32 code_page = m_communication.GetCodePage();
+                m_code_page = m_communication.GetCodePage();
 
                 m_communication.GetHeaderFooterMsgInfo(out m_config_struct.HeaderMaxLines, out m_config_struct.HeaderMaxBytes, out m_config_struct.HeaderMaxPrintableChars,
                     out m_config_struct.FooterMaxLines, out m_config_struct.FooterMaxBytes, out m_config_struct.FooterMaxPrintableChars);
@@ -2084,13 +2137,11 @@ namespace Veltano.PluManager
         {
             try
             {
-                UInt32 code_page;
-
                 int progress = 0;
                 UpdateProgressBar(progress);
 
 
-                code_page = m_communication.GetCodePage();
+                m_code_page = m_communication.GetCodePage();
 
                 m_communication.GetHeaderFooterMsgInfo(out m_config_struct.HeaderMaxLines, out m_config_struct.HeaderMaxBytes, out m_config_struct.HeaderMaxPrintableChars,
                     out m_config_struct.FooterMaxLines, out m_config_struct.FooterMaxBytes, out m_config_struct.FooterMaxPrintableChars);
@@ -2175,6 +2226,23 @@ namespace Veltano.PluManager
                 m_communication.DeviceIntroductionAndKeyExchange(sequence_no, GetMachineGuid(), out nonce, out key_available, out device.SerialNumber);
                 sequence_no = GetSequenceNo();
 
+                // A new data encryption key goes to the register encrypted with its public key
+                // (the modulus and exponent of its introduction), with the key's check value: the
+                // encryption of a zero block under the key.
+                byte[] key_encrypted, key_check_value;
+                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+                using (Aes aes = Aes.Create())
+                {
+                    byte[] exponent = BitConverter.GetBytes(key_available).Reverse().SkipWhile(b => b == 0).ToArray();
+                    rsa.ImportParameters(new RSAParameters() { Modulus = nonce, Exponent = exponent });
+                    aes.Mode = CipherMode.ECB;
+                    aes.Padding = PaddingMode.None;
+                    device.Key = aes.Key;
+                    key_encrypted = rsa.Encrypt(device.Key, false);
+                    key_check_value = aes.CreateEncryptor().TransformFinalBlock(new byte[RMP3_Messages.KEY_CHECK_VALUE_SIZE], 0, RMP3_Messages.KEY_CHECK_VALUE_SIZE);
+                }
+                m_communication.SendEncrytedKeyGeneratingMessage(sequence_no, GetMachineGuid(), device.SerialNumber, key_encrypted, key_check_value);
+
                 bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
                 SetPairedDevice(device);
             }
@@ -2190,6 +2258,7 @@ namespace Veltano.PluManager
             {
 
                 UInt32 sequence_no = GetSequenceNo();
+                m_communication.EchoMessage(sequence_no, GetMachineGuid(), GetPairedDevice().SerialNumber);
 
                 bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
             }

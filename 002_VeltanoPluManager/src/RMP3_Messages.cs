@@ -833,7 +833,7 @@ namespace Veltano.PluManager
                                             this.MessageType.Length +
                                             this.MessageSize.Length +
                                             this.MessageSize[0] +
-                                            3 /* LRC + 2 coming from default_ecr */];
+                                            1 /* LRC; default_ecr is counted in MessageSize */];
 
                 System.Buffer.BlockCopy(this.Length, 0, data_out, 0, this.Length.Length);
                 offset += this.Length.Length;

@@ -43,15 +43,23 @@ static class Program
     static void Main(string[] args)
     {
         Start();
+        rsa.ExportParameters(false); // makes the key pair now, not while the first pairing waits
         line = new FileStream(args[0], FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
         Console.WriteLine("ECR stand-in listening on " + args[0]);
         while (true)
         {
             byte first = ReadBytes(1)[0];
-            if (first == 0x02)
-                Command();
-            else
-                RawMessage(first);
+            try
+            {
+                if (first == 0x02)
+                    Command();
+                else
+                    RawMessage(first);
+            }
+            catch (ArgumentException e)
+            {
+                Console.WriteLine("ECR stand-in: dropped a malformed message: " + e.Message);
+            }
         }
     }
 
