@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Veltano.Business.BusinessRules.Warehouse;
 
 namespace Veltano.PluManager
 {

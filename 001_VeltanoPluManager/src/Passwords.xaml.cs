@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using PluManagerLib.Communication;
 using Veltano.PluManager.Language;
 using System.Windows.Threading;
 
@@ -55,10 +54,10 @@ namespace Veltano.PluManager
         {
             switch (e.Message)
             {
-                case COMMUNICATION_MESSAGE.COMM_COMPLETED:
+                case COMMUNICATION_MESSAGE.COMMUNCATION_SUCCESSFUL:
                     switch (e.CompletedCommand)
                     {
-                        case COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET:
+                        case COMMUNICATION_COMMAND.GET_CLERK_PASSWORD:
                             // ClerkNumber is zero-based: 0 fills Cashier A and 15 fills Cashier
                             // 16. A number outside 0 to 15 updates no slot, yet the status still
                             // reads ready.
@@ -85,28 +84,28 @@ namespace Veltano.PluManager
                             }
                             statusEcrStatus.Text = TranslationManager.Instance.Translate("STATUS").ToString() + TranslationManager.Instance.Translate("READY");
                             break;
-                        case COMMUNICATION_COMMAND.CMD_MASTER_PASS_GET:
+                        case COMMUNICATION_COMMAND.GET_MASTER_PASSWORD:
                             PwData.MasterPassword = CommManager.MasterPassword;
                             statusEcrStatus.Text = TranslationManager.Instance.Translate("STATUS").ToString() + TranslationManager.Instance.Translate("READY");
                             break;
-                        case COMMUNICATION_COMMAND.CMD_MASTER_PASS_SET:
+                        case COMMUNICATION_COMMAND.SET_MASTER_PASSWORD:
                             statusEcrStatus.Text = TranslationManager.Instance.Translate("STATUS").ToString() + TranslationManager.Instance.Translate("READY");
                             break;
-                        case COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET:
+                        case COMMUNICATION_COMMAND.SET_CLERK_PASSWORD:
                             statusEcrStatus.Text = TranslationManager.Instance.Translate("STATUS").ToString() + TranslationManager.Instance.Translate("READY");
                             break;
                     }
                     // This applies after every completed command, including ones not listed above.
                     // Colour and weight are left unchanged, so after an error the text stays red
-                    // and bold until a STATUS_INFO message arrives.
+                    // and bold until an UPDATE_STATUS message arrives.
                     statusEcrStatus.Text = TranslationManager.Instance.Translate("STATUS").ToString() + TranslationManager.Instance.Translate("READY");
                     break;
-                case COMMUNICATION_MESSAGE.ERROR:
-                    // This style persists past later completions; only the STATUS_INFO branch
-                    // resets it to black and normal.
+                case COMMUNICATION_MESSAGE.EXCEPTION:
+                    // This style persists past later completions; only the UPDATE_STATUS
+                    // branch resets it to black and normal.
                     statusEcrStatus.Foreground = Brushes.Red;
                     statusEcrStatus.FontWeight = FontWeights.Bold;
-                    // Relies on e.Exception being set whenever the message is ERROR.
+                    // Relies on e.Exception being set whenever the message is EXCEPTION.
                     statusEcrStatus.Text = TranslationManager.Instance.Translate("ERROR").ToString() + e.Exception.Message;
                     break;
             }
@@ -116,15 +115,13 @@ namespace Veltano.PluManager
 
         void CommManager_CommunicationManagerChanged(object sender, CommunicationManager.CommunicationManagerEventArgs e)
         {
-            // Null arguments and COMM_INIT change nothing; only STATUS_INFO updates the status
-            // line, and it also restores the normal style.
+            // Null arguments change nothing; only UPDATE_STATUS updates the status line, and it
+            // also restores the normal style.
             if (e != null)
             {
                 switch (e.Message)
                 {
-                    case COMMUNICATION_MESSAGE.COMM_INIT:
-                        break;
-                    case COMMUNICATION_MESSAGE.STATUS_INFO:
+                    case COMMUNICATION_MESSAGE.UPDATE_STATUS:
                         statusEcrStatus.Text = TranslationManager.Instance.Translate("STATUS").ToString() + e.Status;
                         statusEcrStatus.Foreground = Brushes.Black;
                         statusEcrStatus.FontWeight = FontWeights.Normal;
@@ -163,12 +160,12 @@ namespace Veltano.PluManager
             // Stored on the manager before SendCommand, so the value is in place when the command
             // starts.
             CommManager.MasterPassword = (ushort)PwData.MasterPassword;
-            SendCommand(COMMUNICATION_COMMAND.CMD_MASTER_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_MASTER_PASSWORD);
         }
 
         private void btnMasterGet_Click(object sender, RoutedEventArgs e)
         {
-            SendCommand(COMMUNICATION_COMMAND.CMD_MASTER_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_MASTER_PASSWORD);
         }
 
         private void btnCashierASet_Click(object sender, RoutedEventArgs e)
@@ -176,7 +173,7 @@ namespace Veltano.PluManager
             // The slot is placed on the manager before the command starts. The same pattern
             // repeats for every cashier below, each handler using only its own slot.
             CommManager.ClerkPass = PwData.CashierA;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashierAGet_Click(object sender, RoutedEventArgs e)
@@ -185,187 +182,187 @@ namespace Veltano.PluManager
             // CommManager.ClerkPass, and the completed handler stores it in whichever slot its
             // ClerkNumber selects.
             CommManager.ClerkPass = PwData.CashierA;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashierBSet_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.CashierB;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashierBGet_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.CashierB;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashierCSet_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.CashierC;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashierCGet_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.CashierC;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashierDSet_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.CashierD;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashierDGet_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.CashierD;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier5Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier5;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier5Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier5;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier6Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier6;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier6Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier6;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier7Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier7;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier7Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier7;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier8Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier8;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier8Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier8;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier9Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier9;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier9Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier9;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier10Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier10;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier10Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier10;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier11Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier11;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier11Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier11;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier12Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier12;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier12Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier12;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier13Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier13;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier13Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier13;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier14Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier14;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier14Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier14;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier15Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier15;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier15Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier15;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
 
         private void btnCashier16Set_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier16;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_SET);
+            SendCommand(COMMUNICATION_COMMAND.SET_CLERK_PASSWORD);
         }
 
         private void btnCashier16Get_Click(object sender, RoutedEventArgs e)
         {
             CommManager.ClerkPass = PwData.Cashier16;
-            SendCommand(COMMUNICATION_COMMAND.CMD_CLERK_PASS_GET);
+            SendCommand(COMMUNICATION_COMMAND.GET_CLERK_PASSWORD);
         }
         #endregion
 

@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using CommunicationManager;
+using static Veltano.PluManager.CommunicationManager;
 
 namespace Veltano.PluManager
 {

@@ -353,16 +353,15 @@ namespace Veltano.PluManager
 
         /// <summary>
         /// Always returns true and always hands back a newly built list; the list holds one item
-        /// per index from 0 to 398.
+        /// for each entry of the two arrays.
         /// </summary>
         public bool USBase(out List<USitem> usItems)
         {
             usItems = new List<USitem>();
             // DepCode and DepName are parallel arrays, so entry i of one belongs with entry i of
-            // the other. The loop reads indexes 0 to 398 of both, so each array must hold at least
-            // 399 entries or an IndexOutOfRangeException is thrown. Adding or removing an office
-            // means changing both arrays at the same position and adjusting this bound.
-            for (int i = 0; i < 399; i++)
+            // the other. The loop reads every entry of DepCode, so DepName must hold as many.
+            // Adding or removing an office means changing both arrays at the same position.
+            for (int i = 0; i < DepCode.Length; i++)
             {
                 usItems.Add(new USitem() { UScode = DepCode[i], USname = DepName[i] });
             }
