@@ -352,8 +352,9 @@ namespace PluManagerLib.Tests
         {
             var ecr = Register.Connect();
             var outcome = ecr.Run(Cmd.CASH_CONNECTION, running => running.Cancel());
+            // Cancelled before its last download; as a cancel or as the read it broke off.
             Assert.Equal(COMMUNICATION_MESSAGE.EXCEPTION, outcome.Message);
-            Assert.Contains("Transfer was cancelled", outcome.Exception.Message);
+            Assert.Null(ecr.RecycleItemsList);
 
             var other = Register.Connect();
             other.Port = "/dev/ttyUSB-none";
