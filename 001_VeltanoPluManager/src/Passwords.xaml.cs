@@ -44,6 +44,8 @@ namespace Veltano.PluManager
             // raised on this window's thread.
             CommManager.CommunicationManagerChanged += new EventHandler<CommunicationManager.CommunicationManagerEventArgs>(CommManager_CommunicationManagerChanged);
             CommManager.CommunicationManagerCompleted += new EventHandler<CommunicationManager.CommunicationManagerCompletedEventArgs>(CommManager_CommunicationManagerCompleted);
+            Closed += (sender, e) => CommManager.CommunicationManagerChanged -= CommManager_CommunicationManagerChanged;
+            Closed += (sender, e) => CommManager.CommunicationManagerCompleted -= CommManager_CommunicationManagerCompleted;
         }
 
         /// <summary>

@@ -320,7 +320,7 @@ namespace Veltano.PluManager
 
             byte[] entropy = System.Text.Encoding.Default.GetBytes("ENTROPY_PLACEHOLDER");
 
-            RegistryKey softwareCompanyKey = regCurrentUser.OpenSubKey(@"Software\zalvoTia Systementwicklung GmbH\PluManager\Device");
+            using RegistryKey softwareCompanyKey = regCurrentUser.OpenSubKey(@"Software\zalvoTia Systementwicklung GmbH\PluManager\Device");
             if (softwareCompanyKey == null)
                 return null;
 
@@ -453,6 +453,7 @@ namespace Veltano.PluManager
                 switch (m_current_cmd)
                 {
                     case COMMUNICATION_COMMAND.NONE:
+                        bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
                         break;
                     case COMMUNICATION_COMMAND.HEADER_DOWNLOAD:
                         HeaderDownload(bg_worker_event_args);
@@ -1156,7 +1157,7 @@ namespace Veltano.PluManager
                     m_communication.SetPluItemsRange(bytearray_80);
                     active_items_in_chunk = 0;
                 }
-                bytearray_80.Initialize();
+                Array.Clear(bytearray_80, 0, bytearray_80.Length);
                 // Progress is reported before the tail is sent. With 3 chunks it shows 0, then 33,
                 // then 100 after the tail.
                 double progress = (double)chunk_count / (double)number_of_chunks * 100.0;
@@ -2178,13 +2179,19 @@ namespace Veltano.PluManager
         /// </summary>
         private void SetAllFiscalization(DoWorkEventArgs bg_worker_event_args)
         {
-            // Each step writes Result itself, so the final Result is the one from the last step.
-            // An earlier failure is still raised through a progress event.
+            // Each step writes Result itself; a failure in any step makes the whole run FAILED.
+            bool failed = false;
             SetHeaderInfo(bg_worker_event_args);
+            failed |= (COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.FAILED;
             SetTaxRates(bg_worker_event_args);
+            failed |= (COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.FAILED;
             SetUserInfo(bg_worker_event_args);
+            failed |= (COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.FAILED;
             SetMerchantInfo(bg_worker_event_args);
+            failed |= (COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.FAILED;
             SetMerchantAddressInfo(bg_worker_event_args);
+            if (failed)
+                bg_worker_event_args.Result = COMMUNICATION_STATE.FAILED;
         }
 
         private void SetMasterPassword(DoWorkEventArgs bg_worker_event_args)
@@ -2291,16 +2298,17 @@ namespace Veltano.PluManager
         
 
         /// <summary>
-        /// This reuses the shared m_event_args, so the listener always sees the latest state of
-        /// that single object. Calls outside a running worker do nothing.
+        /// Each report carries its own event object, so the listener sees the progress of that
+        /// report. Calls outside a running worker do nothing.
         /// </summary>
         private void UpdateProgressBar(int progress)
         {
             if (m_bg_worker.IsBusy)
             {
-                m_event_args.Message = COMMUNICATION_MESSAGE.UPDATE_PROGRESSBAR;
-                m_event_args.Progress = progress;
-                m_bg_worker.ReportProgress(m_event_args.Progress, m_event_args);
+                SerialCommunication.SerialEventArgs progress_args = new SerialCommunication.SerialEventArgs();
+                progress_args.Message = COMMUNICATION_MESSAGE.UPDATE_PROGRESSBAR;
+                progress_args.Progress = progress;
+                m_bg_worker.ReportProgress(progress_args.Progress, progress_args);
             }
         }
 

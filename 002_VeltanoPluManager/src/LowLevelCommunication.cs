@@ -776,6 +776,9 @@ namespace Veltano.PluManager
                     return ErrorCode.TRANSMISSION_ERROR;
                 }
             }
+            // A transmission error status or a write timeout uses up one retry as well.
+            if (error_code == ErrorCode.TRANSMISSION_ERROR)
+                m_retries--;
             return error_code;
         }    
     

@@ -544,9 +544,8 @@ namespace Veltano.PluManager
                 this.TAG[2] = 0x07;
 
                 this.Length = new byte[1];
-                // The length byte is taken from the character count, while the data bytes come
-                // from Encoding.Default.
-                this.Length[0] = (byte)brand.Length;
+                // The length byte counts the data bytes, which come from Encoding.Default.
+                this.Length[0] = (byte)System.Text.Encoding.Default.GetByteCount(brand);
 
                 this.Data = System.Text.Encoding.Default.GetBytes(brand);
             }
@@ -566,7 +565,7 @@ namespace Veltano.PluManager
                 this.TAG[2] = 0x08;
 
                 this.Length = new byte[1];
-                this.Length[0] = (byte)model.Length;
+                this.Length[0] = (byte)System.Text.Encoding.Default.GetByteCount(model);
 
                 this.Data = System.Text.Encoding.Default.GetBytes(model);
             }
@@ -587,7 +586,7 @@ namespace Veltano.PluManager
                 this.TAG[2] = 0x09;
 
                 this.Length = new byte[1];
-                this.Length[0] = (byte)serial_no.Length;
+                this.Length[0] = (byte)System.Text.Encoding.Default.GetByteCount(serial_no);
 
                 this.Data = System.Text.Encoding.Default.GetBytes(serial_no);
             }

@@ -458,8 +458,8 @@ namespace Veltano.PluManager
             if (line >= m_footer_max_lines)
                 throw new EcrCommunicationException(SerialCommunicationRes.INVALID_ARGUMENT, SerialCommunicationRes.PLU_MANAGER_INCOMPATIBLE, "Function: FooterUpload() / Invalid Argument line (" + line + "/" + m_footer_max_lines + ")");
 
-            if (m_head_max_printable_chars > m_head_max_bytes)
-                m_footer_max_bytes = m_head_max_printable_chars;
+            if (m_footer_max_printable_chars > m_footer_max_bytes)
+                m_footer_max_bytes = m_footer_max_printable_chars;
 
             if (message.Length > m_footer_max_bytes)
                 throw new EcrCommunicationException(SerialCommunicationRes.INVALID_ARGUMENT, SerialCommunicationRes.PLU_MANAGER_INCOMPATIBLE, "Function: FooterUpload() / Invalid Argument chars " + message.Length + "/" + m_footer_max_bytes + ")");
@@ -2006,6 +2006,11 @@ namespace Veltano.PluManager
                 // Bulk inserts allow 105 s.
                 m_low_level_communication.TimeOutOffset = 105000;
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_plu_insert_many, pluItemsArray, true);
+                if ((int)error != 0)
+                {
+                    CheckError(error);
+                    throw new EcrCommunicationException(true, SerialCommunicationRes.PLU_LIST_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetPluItemsRange() / ErrorCode: " + error.ToString(), error);
+                }
                 read_bytes = m_low_level_communication.ReceiveCommand(m_cmd_plu_insert_many);
             }
             catch (TimeoutException e)

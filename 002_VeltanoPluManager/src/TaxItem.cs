@@ -45,9 +45,8 @@ namespace Veltano.PluManager
             }
             set
             {
-                // Only a plain integer converts; a value with a trailing "%", as the getter
-                // returns, throws FormatException.
-                int r = Convert.ToInt32(value);
+                // A trailing "%", as the getter returns, is dropped before converting.
+                int r = Convert.ToInt32(value.TrimEnd('%'));
                 Rate = r;
             }
         }

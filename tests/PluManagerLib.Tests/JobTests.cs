@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Veltano.PluManager;
+using Veltano.PluManager.Exceptions;
 using Xunit;
 using Cmd = Veltano.PluManager.COMMUNICATION_COMMAND;
 
@@ -310,6 +311,10 @@ namespace PluManagerLib.Tests
             Assert.Equal("07", ecr.UserInfoItemsList.CashNo);
             Assert.Equal("Kasy-Pol", ecr.MerchantInfoItemsList.ServiceProvider);
             Assert.Equal("30001", ecr.MerchantAddressInfoItemsList.PostalCode);
+
+            ecr.Config.HeaderLinesArray[0] = new string('x', 41);
+            var header = Assert.IsType<EcrCommunicationException>(ecr.Fails(Cmd.SET_ALL_FISCALIZATION));
+            Assert.Contains("chars (41/40)", header.Detail);
         }
 
         [Fact]

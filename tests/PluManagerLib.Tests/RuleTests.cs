@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Veltano.PluManager;
 using Veltano.PluManager.Exceptions;
 using Xunit;
@@ -60,7 +61,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void ReplyWithWrongChecksumIsRefused()
+        public async Task ReplyWithWrongChecksumIsRefusedAndTransmissionErrorsEndTheResending()
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -82,6 +83,26 @@ namespace PluManagerLib.Tests
                     register.Flush();
                     var refused = Assert.Throws<EcrCommunicationException>(() => line.ReceiveRawArray());
                     Assert.Contains("Wrong or missing checksum", refused.Message);
+
+                    // A register that answers every command with the transmission error status.
+                    List<byte> body = Encoding.ASCII.GetBytes("ECR2026000042").Concat(new byte[] { 0xFF, 0x8F, 0x01, 0x0C, 0xDF, 0xE0, 0xFF, 0x08, 0x01, 0x00, 0x01, 0, 0, 0, 0, 0 }).ToList();
+                    byte[] transmissionError = new byte[] { 0, (byte)body.Count }.Concat(body).Concat(new[] { body.Aggregate((a, b) => (byte)(a ^ b)) }).ToArray();
+                    int requests = 0;
+                    _ = Task.Run(() =>
+                    {
+                        while (true)
+                        {
+                            byte[] head = ReadExactly(register, 3);
+                            ReadExactly(register, head[1] << 8 | head[2]);
+                            requests++;
+                            register.Write(transmissionError, 0, transmissionError.Length);
+                            register.Flush();
+                        }
+                    });
+                    var sending = Task.Run(() => line.SendCommand(0x15, new byte[0], true));
+                    Assert.Same(sending, await Task.WhenAny(sending, Task.Delay(TimeSpan.FromSeconds(30))));
+                    Assert.Equal(LowLevelCommunication.ErrorCode.TRANSMISSION_ERROR, await sending);
+                    Assert.Equal(4, requests);
                 }
                 line.Dispose();
             }
@@ -92,6 +113,14 @@ namespace PluManagerLib.Tests
             }
         }
 
+        static byte[] ReadExactly(Stream stream, int count)
+        {
+            byte[] buffer = new byte[count];
+            for (int read = 0, got; read < count; read += got)
+                if ((got = stream.Read(buffer, read, count - read)) == 0) throw new EndOfStreamException();
+            return buffer;
+        }
+
         [Fact]
         public void TaxItemBytesAndTexts()
         {
@@ -100,6 +129,9 @@ namespace PluManagerLib.Tests
             Assert.Equal(" C: 23%", tax.showRate);
             Assert.Equal("2;True;2300;0;PTU C", tax.ToCsvString());
             Assert.Equal("23%", tax.showRate_TAX);
+            tax.Rate = 0;
+            tax.showRate_TAX = "23%";
+            Assert.Equal(23, tax.Rate);
             tax.showRate_TAX = "8";
             Assert.Equal(8, tax.Rate);
 
@@ -167,6 +199,10 @@ namespace PluManagerLib.Tests
 
             ecr.PluItemsList.RemoveAt(0);
             ecr.Ok(Cmd.SET_ALL_PLU_ITEMS);
+
+            ecr.PluItemsList[0].Index = 501;
+            var pastCapacity = Assert.IsType<EcrCommunicationException>(ecr.Fails(Cmd.SET_ALL_PLU_ITEMS));
+            Assert.Equal(LowLevelCommunication.ErrorCode.INVALID_ARGUMENT, pastCapacity.ErrorCode);
         }
 
         [Fact]
@@ -185,9 +221,10 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void RegisterStatusCodeEndsInExceptionWithItsText()
+        public void RunEndsInExceptionWithTheStatusTextOrSucceedsWithNoCommand()
         {
             var ecr = Register.Connect();
+            ecr.Ok(Cmd.NONE);
             ecr.ClerkPass = new CommunicationManager.ClerkPassword() { ClerkNumber = 16, Password = 1111 };
             var refused = Assert.IsType<EcrCommunicationException>(ecr.Fails(Cmd.SET_CLERK_PASSWORD));
             Assert.Equal(LowLevelCommunication.ErrorCode.INVALID_ARGUMENT, refused.ErrorCode);

@@ -54,9 +54,9 @@ namespace Veltano.PluManager.Converters
           andResult &= value;
         }
       }
-      // With counts {1,0} and values {false}, orResult false, andResult true, result true; with
-      // {1,1} and {false,true}, result false.
-      return groupAndCount == 0 ? orResult || andResult : orResult && andResult;
+      // An empty AND group adds nothing to the OR: with counts {1,0} and values {false}, result
+      // false; with {1,1} and {false,true}, result false.
+      return groupAndCount == 0 ? orResult || (values.Length > groupOrCount && andResult) : orResult && andResult;
     }
 
 		/// <summary>

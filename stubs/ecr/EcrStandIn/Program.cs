@@ -315,7 +315,8 @@ static class Program
         for (int p = 0; p < d.Length; p += PLU_RECORD)
         {
             int number = BitConverter.ToInt32(d, p);
-            if (number < 1 || number > PLU_CAPACITY || d[p + 48] == 0) continue;
+            if (d[p + 48] == 0) continue;
+            if (number < 1 || number > PLU_CAPACITY) return INVALID_ARGUMENT;
             plus[number] = d.Skip(p).Take(PLU_RECORD).ToArray();
             stored++;
         }
