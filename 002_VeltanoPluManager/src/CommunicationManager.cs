@@ -2180,15 +2180,16 @@ namespace Veltano.PluManager
         private void SetAllFiscalization(DoWorkEventArgs bg_worker_event_args)
         {
             // Each step writes Result itself; a failure in any step makes the whole run FAILED.
+            bool StepFailed() => (COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.FAILED;
             bool failed = false;
             SetHeaderInfo(bg_worker_event_args);
-            failed |= (COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.FAILED;
+            failed |= StepFailed();
             SetTaxRates(bg_worker_event_args);
-            failed |= (COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.FAILED;
+            failed |= StepFailed();
             SetUserInfo(bg_worker_event_args);
-            failed |= (COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.FAILED;
+            failed |= StepFailed();
             SetMerchantInfo(bg_worker_event_args);
-            failed |= (COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.FAILED;
+            failed |= StepFailed();
             SetMerchantAddressInfo(bg_worker_event_args);
             if (failed)
                 bg_worker_event_args.Result = COMMUNICATION_STATE.FAILED;
