@@ -14,7 +14,7 @@ using Cmd = Veltano.PluManager.COMMUNICATION_COMMAND;
 namespace PluManagerLib.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on: frame fields, item layouts, and what the register and the
+    /// The rules those tests rest on: frame fields, item layouts, and what the register and the
     /// library refuse.
     /// </summary>
     public class RuleTests

@@ -9,12 +9,12 @@ using Cmd = Veltano.PluManager.COMMUNICATION_COMMAND;
 namespace PluManagerLib.Tests
 {
     /// <summary>
-    /// One test for each library job of shared/jobs.md, against the register stand-in.
+    /// One test for each thing the library does for the windows, against the register stand-in.
     /// </summary>
-    public class JobTests
+    public class CommandTests
     {
         [Fact]
-        public void Job01_ConnectReadsFirmwareAndAllLists()
+        public void ConnectReadsFirmwareAndAllLists()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.CASH_CONNECTION);
@@ -33,7 +33,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job02_MasterPasswordSetThenGet()
+        public void MasterPasswordSetThenGet()
         {
             var ecr = Register.Connect();
             ecr.MasterPassword = 4321;
@@ -44,7 +44,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job03_ClerkPasswordSetThenGet()
+        public void ClerkPasswordSetThenGet()
         {
             var ecr = Register.Connect();
             ecr.ClerkPass = new CommunicationManager.ClerkPassword() { ClerkNumber = 15, Password = 5678 };
@@ -55,7 +55,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job04_HeaderKeepsBoldMarkersAndPolishLetters()
+        public void HeaderKeepsBoldMarkersAndPolishLetters()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_HD_FD_MSG_INFO);
@@ -69,7 +69,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job05_FooterSetThenDownload()
+        public void FooterSetThenDownload()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_HD_FD_MSG_INFO);
@@ -82,7 +82,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job06_PrinterIntensitySetThenGet()
+        public void PrinterIntensitySetThenGet()
         {
             var ecr = Register.Connect();
             ecr.Config.PrinterIntensity = 6;
@@ -93,7 +93,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job07_BarcodeTypesSetThenGet()
+        public void BarcodeTypesSetThenGet()
         {
             var ecr = Register.Connect();
             byte[] types = { 2, 1, 0, 2, 1, 0, 2, 1, 0, 3 };
@@ -105,7 +105,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job08_DiscountAndSurchargeRates()
+        public void DiscountAndSurchargeRates()
         {
             var ecr = Register.Connect();
             ecr.Config.MinusPercentRate = 150;
@@ -128,7 +128,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job09_ForeignCurrenciesSetThenGet()
+        public void ForeignCurrenciesSetThenGet()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_FOREIGN_CURRENCIES);
@@ -148,7 +148,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job10_AllConfigurationSetThenGet()
+        public void AllConfigurationSetThenGet()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_ALL_CONFIG);
@@ -168,7 +168,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job11_TaxRatesSetThenGet()
+        public void TaxRatesSetThenGet()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_TAX_RATES);
@@ -182,7 +182,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job12_DepartmentsSetThenGet()
+        public void DepartmentsSetThenGet()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_GROUPS);
@@ -195,7 +195,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job13_PluItemsUploadUpdateAndDelete()
+        public void PluItemsUploadUpdateAndDelete()
         {
             var ecr = Register.Connect();
             var plus = Enumerable.Range(200, 3).Select(n => new PluItem()
@@ -227,7 +227,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job14_PluStatisticsAndListSizes()
+        public void PluStatisticsAndListSizes()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_PLU_STATS);
@@ -243,7 +243,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job15_RecycleFeesSetThenGet()
+        public void RecycleFeesSetThenGet()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_RECYCLE_ITEMS);
@@ -258,7 +258,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job16_AllListsUnderBothNames()
+        public void AllListsUnderBothNames()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_ALL_PLU_DEP_TAX_ITEMS);
@@ -277,7 +277,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job17_FiscalisationDataSetThenGet()
+        public void FiscalisationDataSetThenGet()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_ALL_FISCALIZATION);
@@ -318,7 +318,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job18_LeasingSetThenGet()
+        public void LeasingSetThenGet()
         {
             var ecr = Register.Connect();
             ecr.Leasing = 3;
@@ -329,7 +329,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job19_LogoUploadThenDownload()
+        public void LogoUploadThenDownload()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.GET_IMAGE_INFO);
@@ -342,7 +342,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job20_PairingStoresTheRegisterAndEchoAnswers()
+        public void PairingStoresTheRegisterAndEchoAnswers()
         {
             var ecr = Register.Connect();
             ecr.Ok(Cmd.PAIRING_SESSION);
@@ -353,7 +353,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job21_CancelStopsACommandAndPortChanges()
+        public void CancelStopsACommandAndPortChanges()
         {
             var ecr = Register.Connect();
             var outcome = ecr.Run(Cmd.CASH_CONNECTION, running => running.Cancel());
@@ -369,7 +369,7 @@ namespace PluManagerLib.Tests
         }
 
         [Fact]
-        public void Job22_SerialCommunicationPublicCalls()
+        public void SerialCommunicationPublicCalls()
         {
             var serial = new SerialCommunication(Register.Port);
             Assert.Equal(7, serial.GetTaxEntryCount());
