@@ -248,11 +248,11 @@ namespace Veltano.PluManager
                 // The clerk number is cut to a single byte. The password follows in two bytes at
                 // offset 1, giving a 3-byte payload.
                 data[0] = (byte)clerk;
-                DataConvertor.InsertUInt16IntoByteArray(data, 1, (ushort)password);
+                DataConvertor.InsertUInt16IntoByteArray(data, 1, password);
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_clerk_password, data, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     // CheckError has already thrown for the known device states. This line covers
@@ -287,7 +287,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_master_password, data, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.SET_MASTER_PW_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetMasterPassword() / ErrorCode: ", error);
@@ -374,7 +374,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_header_upload, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.HEADER_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: HeaderUpload() / ErrorCode: " + error.ToString(), error);
@@ -409,7 +409,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_header_download, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.HEADER_DOWNLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: HeaderDownload(line) / ErrorCode: " + error.ToString(), error);
@@ -496,7 +496,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_footer_upload, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.FOOTER_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: FooterUpload() / ErrorCode: " + error.ToString(), error);
@@ -529,7 +529,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_footer_download, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.FOOTER_DOWNLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: FooterDownload() / ErrorCode: " + error.ToString(), error);
@@ -573,7 +573,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_leasing_param, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.SET_LEASING_PARAM_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetPrintIntensity() / ErrorCode: " + error.ToString(), error);
@@ -602,7 +602,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_printer_intensity, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.SET_PRINTER_INTENSITY_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetPrintIntensity() / ErrorCode: " + error.ToString(), error);
@@ -632,7 +632,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_leasing_param, new byte[0], true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_LEASING_PARAM_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetPrintIntensity(line) / ErrorCode: " + error.ToString(), error);
@@ -668,7 +668,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_printer_intensity, new byte[0], true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_PRINTER_INTENSITY_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetPrintIntensity(line) / ErrorCode: " + error.ToString(), error);
@@ -702,7 +702,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_barcode_type, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.SET_BARCODE_TYPE_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetBarcodeType() / ErrorCode: " + error.ToString(), error);
@@ -735,7 +735,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_barcode_type, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {                    
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_BARCODE_START_CODE, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetBarcodeType() / ErrorCode: " + error.ToString(), error);
@@ -769,7 +769,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_minus_percent_rate, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.SET_MINUS_PERCENT_RATE_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetMinusPercentRate() / ErrorCode: " + error.ToString(), error);
@@ -799,7 +799,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_minus_percent_rate, new byte[0], true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_MINUS_PERCENT_RATE_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetMinusPercentRate() / ErrorCode: " + error.ToString(), error);
@@ -835,7 +835,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_plus_percent_rate, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.SET_PLUS_PERCENT_RATE_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetPlusPercentRate() / ErrorCode: " + error.ToString(), error);
@@ -865,7 +865,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_plus_percent_rate, new byte[0], true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_PLUS_PERCENT_RATE_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetPlusPercentRate() / ErrorCode: " + error.ToString(), error);
@@ -963,7 +963,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_foreign_currency_upload, bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.FOREIGN_CURRENCY_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: ForeignCurrencyUpload() / ErrorCode: " + error.ToString(), error);
@@ -995,7 +995,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_foreign_currency_download, send_bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.FOREIGN_CURRENCY_DOWNLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: ForeignCurrencyDownload() / ErrorCode: " + error.ToString(), error);
@@ -1055,7 +1055,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_codepage_info, new byte[0], true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_CODE_PAGE_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetCodePage() / ErrorCode: " + error.ToString(), error);
@@ -1091,7 +1091,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_receipt_image_info, new byte[0], true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_RECEIPT_IMAGE_INFO_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetImageInfo() / ErrorCode: " + error.ToString(), error);
@@ -1126,7 +1126,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_receipt_image_upload, image_array, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.RECEIPT_IMAGE_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: ImageUpload() / ErrorCode: " + error.ToString(), error);
@@ -1160,7 +1160,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_receipt_image_download, bytes, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.RECEIPT_IMAGE_DOWNLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: ImageDownload() / ErrorCode: " + error.ToString(), error);
@@ -1246,7 +1246,7 @@ namespace Veltano.PluManager
 
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_tax_list_download, new byte[0], true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {                    
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.TAX_LIST_DOWNLOAD_FAILED, SerialCommunicationRes.PLU_MANAGER_INCOMPATIBLE, "Function: DownloadTax() / ErrorCode: " + error.ToString());
@@ -1304,7 +1304,7 @@ namespace Veltano.PluManager
                 expected_bytes = recycle_size * recycle_entries;
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_recycle_list_download, new byte[0], true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.TAX_LIST_DOWNLOAD_FAILED, SerialCommunicationRes.PLU_MANAGER_INCOMPATIBLE, "Function: DownloadTax() / ErrorCode: " + error.ToString());
@@ -1360,7 +1360,7 @@ namespace Veltano.PluManager
 
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_recycle_list_upload, recycle_array, true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.TAX_LIST_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: UploadTax() / ErrorCode: " + error.ToString(), error);
@@ -1416,7 +1416,7 @@ namespace Veltano.PluManager
 
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_tax_list_upload, tax_array, true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     Console.WriteLine("TAX SIZE 5: " + tax_size);
                     CheckError(error);
@@ -1500,7 +1500,7 @@ namespace Veltano.PluManager
                 expected_bytes = department_size * entries;
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_dep_list_download, new byte[0], true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.DEP_LIST_DOWNLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: DownloadDepartment() / ErrorCode: " + error.ToString());
@@ -1555,7 +1555,7 @@ namespace Veltano.PluManager
 
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_dep_list_upload, dep_array, true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.DEP_LIST_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: UploadDepartment() / ErrorCode: " + error.ToString(), error);
@@ -1588,7 +1588,7 @@ namespace Veltano.PluManager
 
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_service_info, new byte[0], true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.SERVICE_INFO_DOWNLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: DownloadServiceInfos() / ErrorCode: " + error.ToString());
@@ -1624,7 +1624,7 @@ namespace Veltano.PluManager
 
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_user_info, new byte[0], true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.USER_INFO_DOWNLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: DownloadUserInfos() / ErrorCode: " + error.ToString());
@@ -1661,7 +1661,7 @@ namespace Veltano.PluManager
 
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_merchant_info, new byte[0], true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.MERCHANT_INFO_DOWNLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: DownloadMerchantInfos() / ErrorCode: " + error.ToString());
@@ -1698,7 +1698,7 @@ namespace Veltano.PluManager
 
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_merchant_address_info, new byte[0], true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.MERCHANT_ADDRESS_DOWNLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: DownloadMerchantAddressInfos() / ErrorCode: " + error.ToString());
@@ -1761,7 +1761,7 @@ namespace Veltano.PluManager
                 m_low_level_communication.TimeOutOffset = 105000;
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_user_info, pluItemsArray, true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.USER_INFO_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetUserInfos() / ErrorCode: " + error.ToString(), error);
@@ -1790,7 +1790,7 @@ namespace Veltano.PluManager
                 m_low_level_communication.TimeOutOffset = 105000;
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_merchant_info, pluItemsArray, true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.MERCHANT_INFO_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetMerchantInfos() / ErrorCode: " + error.ToString(), error);
@@ -1819,7 +1819,7 @@ namespace Veltano.PluManager
                 m_low_level_communication.TimeOutOffset = 105000;
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_merchant_address_info, pluItemsArray, true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.MERCHANT_ADDRESS_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetMerchantAddressInfos() / ErrorCode: " + error.ToString(), error);
@@ -1912,7 +1912,7 @@ namespace Veltano.PluManager
                         // A device error ends the range loop without an exception. Items already
                         // merged are kept, and the remaining entries keep their placeholder
                         // values.
-                        if ((int)error != 0)
+                        if (error != LowLevelCommunication.ErrorCode.OK)
                             break;
 
                         read_bytes = m_low_level_communication.ReceiveCommand(m_cmd_plu_csv);
@@ -1975,7 +1975,7 @@ namespace Veltano.PluManager
                 error = m_low_level_communication.SendCommand(m_cmd_plu_many, send_bytes, true);
 
                 // A nonzero error code returns an empty list without an exception.
-                if ((int)error == 0)
+                if (error == LowLevelCommunication.ErrorCode.OK)
                 {
                     List<byte> receive_bytes = m_low_level_communication.ReceiveCommand(m_cmd_plu_many);
                     pluItemList.AddRange(PluParser.Parse(receive_bytes));
@@ -2006,7 +2006,7 @@ namespace Veltano.PluManager
                 // Bulk inserts allow 105 s.
                 m_low_level_communication.TimeOutOffset = 105000;
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_plu_insert_many, pluItemsArray, true);
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.PLU_LIST_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetPluItemsRange() / ErrorCode: " + error.ToString(), error);
@@ -2036,7 +2036,7 @@ namespace Veltano.PluManager
                 OnProgressChanged(SerialCommunicationRes.GET_FW_INFO);
                 m_low_level_communication.CancelPending = false;
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_fw_info, new byte[0], true);
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_FW_INFO_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetFirmwareInfo() / ErrorCode: " + error.ToString(), error);
@@ -2098,7 +2098,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_head_footer_info, new byte[0], true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_FOOTER_HEADER_INFO_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetHeaderFooterMsgInfo() / ErrorCode: " + error.ToString(), error);
@@ -2141,7 +2141,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_foreign_currency_info, new byte[0], true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_FOREIGN_CURRENCY_INFO_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: ForeignCurrencyInfo() / ErrorCode: " + error.ToString(), error);
@@ -2237,7 +2237,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_update_price_stock, pluItemsArray, true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.UPDATE_PLU_ITEMS_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetClerkPassword() / ErrorCode: " + error.ToString(), error);
@@ -2290,7 +2290,7 @@ namespace Veltano.PluManager
                 error = m_low_level_communication.SendCommand(m_cmd_get_plu_info, send_bytes, true);
 
                 // A device error stops the loop and returns the items collected so far.
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                     break;
                 else
                 {
@@ -2318,7 +2318,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_delete_all_plu_items, new byte[0], true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.DELETE_ALL_PLU_ITEMS_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: DeleteAllPluItems() / ErrorCode: " + error.ToString(), error);
@@ -2382,7 +2382,7 @@ namespace Veltano.PluManager
                 // the receive and to later commands.
                 m_low_level_communication.TimeOutOffset = 2000;
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_TAX_INFO_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetTaxInfo() / ErrorCode: " + error.ToString(), error);
@@ -2426,7 +2426,7 @@ namespace Veltano.PluManager
 
                 m_low_level_communication.TimeOutOffset = 2000;
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_TAX_INFO_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetTaxInfo() / ErrorCode: " + error.ToString(), error);
@@ -2473,7 +2473,7 @@ namespace Veltano.PluManager
                
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_dep_info, new byte[0], true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_DEP_INFO_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetDepInfo() / ErrorCode: " + error.ToString(), error);
@@ -2521,7 +2521,7 @@ namespace Veltano.PluManager
                 
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_plu_stats, new byte[0], true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_PLU_STATS_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetPluInfo() / ErrorCode: " + error.ToString(), error);
@@ -2629,7 +2629,7 @@ namespace Veltano.PluManager
                 m_low_level_communication.TimeOutOffset = 2000;
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_uart_speed, send_bytes, true);
 
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.CHANGE_UART_SPEED_ERROR, SerialCommunicationRes.CHECK_CONNECTION, "Function: ChangeUartSpeed() ErrorCode: " + error.ToString(), error);
@@ -2756,7 +2756,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_clerk_password, new byte[]{ (byte)clerk_number } , true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_CLERK_PASSWORD, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetClerkPassword(line) / ErrorCode: " + error.ToString(), error);
@@ -2792,7 +2792,7 @@ namespace Veltano.PluManager
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_get_master_password, new byte[0], true);
 
                 //if received message does not contain any readable text
-                if ((int)error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.GET_MASTER_PASSWORD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: GetClerkPassword(line) / ErrorCode: " + error.ToString(), error);
