@@ -965,7 +965,7 @@ namespace Veltano.PluManager
             // Unlike SetAllPluItems, every item is sent whether or not it is used. The chunking is
             // the same: 80 records of 73 bytes per packet, then the remainder.
             int number_of_chunks = ((PluItemsList.Count / 80) + 1);
-            byte[] bytearray_80 = new byte[80 * 73];
+            byte[] bytearray_80 = new byte[80 * PluItem.RECORD_SIZE];
 
             try
             {
@@ -974,7 +974,7 @@ namespace Veltano.PluManager
                 {
                     for (int k = 0; k < 80; k++)
                     {
-                        Array.Copy(PluItemsList[(chunk_count * 80) + k].GetBytes(), 0, bytearray_80, k * 73, 73);
+                        Array.Copy(PluItemsList[(chunk_count * 80) + k].GetBytes(), 0, bytearray_80, k * PluItem.RECORD_SIZE, PluItem.RECORD_SIZE);
                     }
                     m_communication.UpdatePluItems(bytearray_80);
                     bytearray_80.Initialize();
@@ -984,10 +984,10 @@ namespace Veltano.PluManager
                 int last_completed_start = (number_of_chunks - 1) * 80;
                 if (last_completed_start < PluItemsList.Count)
                 {
-                    bytearray_80 = new byte[(PluItemsList.Count - last_completed_start) * 73];
+                    bytearray_80 = new byte[(PluItemsList.Count - last_completed_start) * PluItem.RECORD_SIZE];
                     for (int l = last_completed_start; l < PluItemsList.Count; l++)
                     {
-                        Array.Copy(PluItemsList[(l)].GetBytes(), 0, bytearray_80, (l - last_completed_start) * 73, 73);
+                        Array.Copy(PluItemsList[l].GetBytes(), 0, bytearray_80, (l - last_completed_start) * PluItem.RECORD_SIZE, PluItem.RECORD_SIZE);
                     }
                     m_communication.UpdatePluItems(bytearray_80);
                     bytearray_80.Initialize();
@@ -1136,7 +1136,7 @@ namespace Veltano.PluManager
             // chunks: the loop sends items 0-79 and 80-159, and the tail sends 160-199. For
             // exactly 160 items the tail is empty and is skipped.
             int number_of_chunks = ((PluItemsList.Count / 80) + 1);
-            byte[] bytearray_80 = new byte[80 * 73];
+            byte[] bytearray_80 = new byte[80 * PluItem.RECORD_SIZE];
             int active_items_in_chunk = 0;
             for (int chunk_count = 0; chunk_count < number_of_chunks - 1; chunk_count++)
             {
@@ -1146,7 +1146,7 @@ namespace Veltano.PluManager
                     // items is not sent at all.
                     if (PluItemsList[(chunk_count * 80) + k].IsUsed)
                     {
-                        Array.Copy(PluItemsList[(chunk_count * 80) + k].GetBytes(), 0, bytearray_80, k * 73, 73);
+                        Array.Copy(PluItemsList[(chunk_count * 80) + k].GetBytes(), 0, bytearray_80, k * PluItem.RECORD_SIZE, PluItem.RECORD_SIZE);
                         active_items_in_chunk++;
                     }
                 }
@@ -1167,12 +1167,12 @@ namespace Veltano.PluManager
             active_items_in_chunk = 0;
             if (last_completed_start < PluItemsList.Count)
             {
-                bytearray_80 = new byte[(PluItemsList.Count - last_completed_start) * 73];
+                bytearray_80 = new byte[(PluItemsList.Count - last_completed_start) * PluItem.RECORD_SIZE];
                 for (int l = last_completed_start; l < PluItemsList.Count; l++)
                 {
-                    if (PluItemsList[(l)].IsUsed)
+                    if (PluItemsList[l].IsUsed)
                     {
-                        Array.Copy(PluItemsList[(l)].GetBytes(), 0, bytearray_80, (l - last_completed_start) * 73, 73);
+                        Array.Copy(PluItemsList[l].GetBytes(), 0, bytearray_80, (l - last_completed_start) * PluItem.RECORD_SIZE, PluItem.RECORD_SIZE);
                         active_items_in_chunk++;
                     }
                 }
@@ -1758,7 +1758,7 @@ namespace Veltano.PluManager
 
         private void ImageDownload(DoWorkEventArgs bg_worker_event_args)
         {
-            byte[] bytearray_512 = new byte[512];
+            byte[] bytearray_512;
             try
             {
                 Int32 image_width;

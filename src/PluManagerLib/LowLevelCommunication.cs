@@ -55,7 +55,7 @@ namespace Veltano.PluManager
         private ErrorCode ReceiveErrorSequence()
         {
             byte cmd;
-            uint pos = 0, data_len, fields_size, rest_data_len, ret_code;
+            uint pos = 0, data_len, fields_size, rest_data_len;
             int i;
             byte[] ret_data_array, rest_data_array;
             byte[] dev_serial_number_array = new byte[13];
@@ -114,7 +114,7 @@ namespace Veltano.PluManager
                 }
             }
             // The command byte follows the 2-byte group tag, at pos + 2.
-            cmd = ret_data_array[pos + 3 - 1];
+            cmd = ret_data_array[pos + 2];
             if (cmd != m_cmd_error)
             {
                 throw new EcrCommunicationException(true, LowLevelCommunicationRes.TRANSMISSION_ERROR, LowLevelCommunicationRes.TRANSMISSION_ERROR,
@@ -129,10 +129,6 @@ namespace Veltano.PluManager
             {
                 rest_data_array[i] = ret_data_array[pos + i];
             }
-            //Get Rest Data
-            ret_code = (uint)(rest_data_array[0] & 0xFF);
-            ret_code |= (uint)rest_data_array[1] << 8;
-
             // The register's status byte is cast directly to ErrorCode. A value that is not listed
             // still comes back as a numeric ErrorCode.
             return (ErrorCode)rest_data_array[2];
@@ -336,7 +332,6 @@ namespace Veltano.PluManager
         public ErrorCode SendCommand(byte cmd, byte[] data, bool do_retries)
         {
             byte[] command_sequence;
-            uint pos = 0, ind;
             byte[] fields_size_array, data_lenght_array;
             // The first 13 bytes of the encoded machine id are sent as the device serial number,
             // so the encoded string must be at least 13 bytes long.
@@ -378,7 +373,7 @@ namespace Veltano.PluManager
                 data_lenght_array.Length + unit_size + 2);
 
             // ---- Add prot_id
-            m_command_sequence_list.Add((byte)2);
+            m_command_sequence_list.Add(2);
             // ---- Add request_len
             m_command_sequence_list.Add((byte)(sequence_size >> 8));
             m_command_sequence_list.Add((byte)(sequence_size & 0xFF));
@@ -433,7 +428,7 @@ namespace Veltano.PluManager
             m_command_sequence_list.Add(lrc);
 
             // ---- Add eom
-            m_command_sequence_list.Add((byte)3);
+            m_command_sequence_list.Add(3);
 
             command_sequence = m_command_sequence_list.ToArray();
 
@@ -670,7 +665,7 @@ namespace Veltano.PluManager
 
                     }
                 }
-                cmd = ret_data_array[pos + 3 - 1];
+                cmd = ret_data_array[pos + 2];
 
                 if (cmd != excpeted_cmd)
                 {

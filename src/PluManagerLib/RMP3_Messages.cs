@@ -65,7 +65,7 @@ namespace Veltano.PluManager
                 if (number > SEQ_NO_MAX_VAL)
                     throw new ArgumentException();
 
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0x82;
@@ -74,7 +74,7 @@ namespace Veltano.PluManager
                 this.Length = new byte[1];
                 this.Length[0] = 0x03;
 
-                this.Data = new byte[3];
+                this.Data = new byte[SEQ_NO_LENGTH];
 
                 DataConvertor.DecimalToBCD((int)number, ref this.Data);
             }
@@ -137,7 +137,7 @@ namespace Veltano.PluManager
             public TransactionDate()
             {
 
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0x82;
@@ -160,7 +160,7 @@ namespace Veltano.PluManager
                 byte [] day = new byte[1];
                 DataConvertor.DecimalToBCD(time.Day, ref day);
 
-                this.Data = new byte[3];
+                this.Data = new byte[DATE_LENGTH];
                 this.Data[0] = year[0];
                 this.Data[1] = month[0];
                 this.Data[2] = day[0];
@@ -172,7 +172,7 @@ namespace Veltano.PluManager
             public TransactionTime()
             {
 
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0x82;
@@ -194,7 +194,7 @@ namespace Veltano.PluManager
                 byte [] sec = new byte[1];
                 DataConvertor.DecimalToBCD(time.Second, ref sec);
 
-                this.Data = new byte[3];
+                this.Data = new byte[TIME_LENGTH];
                 this.Data[0] = hour[0];
                 this.Data[1] = min[0];
                 this.Data[2] = sec[0];
@@ -205,7 +205,7 @@ namespace Veltano.PluManager
         {
             public TransactionResponseCode()
             {
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0x82;
@@ -214,7 +214,7 @@ namespace Veltano.PluManager
                 this.Length = new byte[1];
                 this.Length[0] = 0x02;
 
-                this.Data = new byte[2];
+                this.Data = new byte[RESP_CODE_LENGTH];
 
             }
 
@@ -258,21 +258,21 @@ namespace Veltano.PluManager
 
                 // The two code bytes are ASCII digits. Only "00" is accepted, and every other code
                 // throws. The known codes get their own message.
-                if (resp_code.Data[0] != (byte)0x30 || resp_code.Data[1] != (byte)0x30)
+                if (resp_code.Data[0] != 0x30 || resp_code.Data[1] != 0x30)
                 {
-                    if (resp_code.Data[0] == (byte)0x30 && resp_code.Data[1] == (byte)0x33)
+                    if (resp_code.Data[0] == 0x30 && resp_code.Data[1] == 0x33)
                     {
                         throw new Exception("Bad response code" +
                                             "Unknown terminal serial number" +
                                             "Function: Parse()");
                     }
-                    else if (resp_code.Data[0] == (byte)0x31 && resp_code.Data[1] == (byte)0x32)
+                    else if (resp_code.Data[0] == 0x31 && resp_code.Data[1] == 0x32)
                     {
                         throw new Exception("Bad response code" +
                                             "Invalid Transaction" +
                                             "Function: Parse()");
                     }
-                    else if (resp_code.Data[0] == (byte)0x38 && resp_code.Data[1] == (byte)0x30)
+                    else if (resp_code.Data[0] == 0x38 && resp_code.Data[1] == 0x30)
                     {
                         throw new Exception("Bad response code" +
                                             "Non singular sequence number" +
@@ -295,7 +295,7 @@ namespace Veltano.PluManager
         {
             public PublicKeyModulus()
             {
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -308,7 +308,7 @@ namespace Veltano.PluManager
                 this.Length[1] = 0x01;
                 this.Length[2] = 0x00;
 
-                this.Data = new byte[256];
+                this.Data = new byte[PUBLIC_KEY_MODULUS_SIZE];
             }
 
             /// <summary>
@@ -357,7 +357,7 @@ namespace Veltano.PluManager
         {
             public ExponentOfPublicKey()
             {
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -366,7 +366,7 @@ namespace Veltano.PluManager
                 this.Length = new byte[1];
                 this.Length[0] = 0x03;
 
-                this.Data = new byte[3];
+                this.Data = new byte[EXPONENT_OF_PUB_KEY];
             }
 
             public static ExponentOfPublicKey Parse(byte[] response_array, ref int offset)
@@ -414,10 +414,10 @@ namespace Veltano.PluManager
             public DataEncryptionKey(byte [] data)
             {
                 // Exactly 256 bytes are required. The array is kept by reference, not copied.
-                if (data.Length != 256)
+                if (data.Length != DATA_ENCRYPTION_KEY_SIZE)
                     throw new ArgumentException("Data encryption key wrong size");
 
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -439,10 +439,10 @@ namespace Veltano.PluManager
             public KeyCheckValue(byte[] data)
             {
                 // Exactly 16 bytes are required. The array is kept by reference.
-                if (data.Length != 16)
+                if (data.Length != KEY_CHECK_VALUE_SIZE)
                     throw new ArgumentException("Key check value wrong size");
 
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -459,7 +459,7 @@ namespace Veltano.PluManager
         {
             public EcrLocalIP()
             {
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -513,7 +513,7 @@ namespace Veltano.PluManager
         {
             public DeviceLocalIP()
             {
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -522,7 +522,7 @@ namespace Veltano.PluManager
                 this.Length = new byte[1];
                 this.Length[0] = 0x06;
 
-                this.Data = new byte[6];
+                this.Data = new byte[IP_LENGTH];
                 // Six zero bytes are sent for the device IP.
                 Array.Clear(this.Data, 0, 6);
             }
@@ -537,7 +537,7 @@ namespace Veltano.PluManager
                 if (brand.Length > 20)
                     throw new ArgumentException();
 
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -558,7 +558,7 @@ namespace Veltano.PluManager
                 if (model.Length > 20)
                     throw new ArgumentException();
 
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -579,7 +579,7 @@ namespace Veltano.PluManager
                 if (serial_no.Length > 16)
                     throw new ArgumentException();
 
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -596,7 +596,7 @@ namespace Veltano.PluManager
         {
             public EcrVendorBrand()
             {
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -650,7 +650,7 @@ namespace Veltano.PluManager
         {
             public EcrVendorModel()
             {
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -704,7 +704,7 @@ namespace Veltano.PluManager
         {
             public EcrSerialNumber()
             {
-                this.TAG = new byte[3];
+                this.TAG = new byte[GROUP_ELEMENT_TAG_SIZE];
 
                 this.TAG[0] = 0xDF;
                 this.TAG[1] = 0xC1;
@@ -776,9 +776,9 @@ namespace Veltano.PluManager
                 if (term_ser_no.Length != RMP3_Messages.SERIAL_NO_LENGTH)
                     throw new ArgumentException("Wrong Terminal Serial Number Length");
 
-                this.Length = new byte[2];
+                this.Length = new byte[MESSAGE_LENGTH_SIZE];
                 this.TerminalSerialNumber = System.Text.Encoding.Default.GetBytes(term_ser_no);
-                this.MessageType = new byte[3];
+                this.MessageType = new byte[MESSAGE_TAG_SIZE];
                 this.MessageType[0] = 0xFF;
                 this.MessageType[1] = 0x8B;
                 this.MessageType[2] = 0x01;
@@ -898,9 +898,9 @@ namespace Veltano.PluManager
 
             private DevIntroKeyExch_Response()
             {
-                this.Length = new byte[2];
+                this.Length = new byte[MESSAGE_LENGTH_SIZE];
                 this.TerminalSerialNumber = new byte[RMP3_Messages.SERIAL_NO_LENGTH];
-                this.MessageType = new byte[3];
+                this.MessageType = new byte[MESSAGE_TAG_SIZE];
                 this.MessageType[0] = 0xFF;
                 this.MessageType[1] = 0x8D;
                 this.MessageType[2] = 0x01;
@@ -922,11 +922,7 @@ namespace Veltano.PluManager
             /// </summary>
             public int GetPublicKeyExponent()
             {
-                int retVal = 0;
-
-                retVal = DataConvertor.BCDToDecimal(this.ExpOfPubKey.Data);
-
-                return retVal;
+                return DataConvertor.BCDToDecimal(this.ExpOfPubKey.Data);
             }
 
             /// <summary>
@@ -949,12 +945,12 @@ namespace Veltano.PluManager
                 int i;
 
                 // Don't check the length assuming function receive checked it already
-                for (i = 0; i < 2; offset++, i++) resp.Length[i] = response_array[offset];
+                for (i = 0; i < MESSAGE_LENGTH_SIZE; offset++, i++) resp.Length[i] = response_array[offset];
 
                 // Copy the serial number of the ECR for later use
                 for (i = 0; i < RMP3_Messages.SERIAL_NO_LENGTH; offset++, i++) resp.TerminalSerialNumber[i] = response_array[offset];
 
-                for (i = 0; i < 3; offset++, i++)
+                for (i = 0; i < MESSAGE_TAG_SIZE; offset++, i++)
                 {
                     if (resp.MessageType[i] != response_array[offset])
                     {
@@ -1038,9 +1034,9 @@ namespace Veltano.PluManager
                 if (term_ser_no.Length != RMP3_Messages.SERIAL_NO_LENGTH)
                     throw new ArgumentException("Wrong Terminal Serial Number Length");
 
-                this.Length = new byte[2];
+                this.Length = new byte[MESSAGE_LENGTH_SIZE];
                 this.TerminalSerialNumber = System.Text.Encoding.Default.GetBytes(term_ser_no);
-                this.MessageType = new byte[3];
+                this.MessageType = new byte[MESSAGE_TAG_SIZE];
                 this.MessageType[0] = 0xFF;
                 this.MessageType[1] = 0x89;
                 this.MessageType[2] = 0x02;
@@ -1144,9 +1140,9 @@ namespace Veltano.PluManager
 
             private EncryptedKeyGen_Response()
             {
-                this.Length = new byte[2];
+                this.Length = new byte[MESSAGE_LENGTH_SIZE];
                 this.TerminalSerialNumber = new byte[RMP3_Messages.SERIAL_NO_LENGTH];
-                this.MessageType = new byte[3];
+                this.MessageType = new byte[MESSAGE_TAG_SIZE];
                 this.MessageType[0] = 0xFF;
                 this.MessageType[1] = 0x8D;
                 this.MessageType[2] = 0x02;
@@ -1172,7 +1168,7 @@ namespace Veltano.PluManager
                 int i;
 
                 // Don't check the length assuming function receive checked it already
-                for (i = 0; i < 2; offset++, i++) resp.Length[i] = response_array[offset];
+                for (i = 0; i < MESSAGE_LENGTH_SIZE; offset++, i++) resp.Length[i] = response_array[offset];
 
                 // Copy the serial number of the ECR for later use
                 for (i = 0; i < RMP3_Messages.SERIAL_NO_LENGTH; offset++, i++) resp.TerminalSerialNumber[i] = response_array[offset];
@@ -1188,7 +1184,7 @@ namespace Veltano.PluManager
                     }
                 }
 
-                for (i = 0; i < 3; offset++, i++)
+                for (i = 0; i < MESSAGE_TAG_SIZE; offset++, i++)
                 {
                     if (resp.MessageType[i] != response_array[offset])
                     {
@@ -1243,9 +1239,9 @@ namespace Veltano.PluManager
                 if (term_ser_no.Length != RMP3_Messages.SERIAL_NO_LENGTH)
                     throw new ArgumentException("Wrong Terminal Serial Number Length");
 
-                this.Length = new byte[2];
+                this.Length = new byte[MESSAGE_LENGTH_SIZE];
                 this.TerminalSerialNumber = System.Text.Encoding.Default.GetBytes(term_ser_no);
-                this.MessageType = new byte[3];
+                this.MessageType = new byte[MESSAGE_TAG_SIZE];
                 this.MessageType[0] = 0xFF;
                 this.MessageType[1] = 0x89;
                 this.MessageType[2] = 0x03;
@@ -1325,9 +1321,9 @@ namespace Veltano.PluManager
 
             private Echo_Response()
             {
-                this.Length = new byte[2];
+                this.Length = new byte[MESSAGE_LENGTH_SIZE];
                 this.TerminalSerialNumber = new byte[RMP3_Messages.SERIAL_NO_LENGTH];
-                this.MessageType = new byte[3];
+                this.MessageType = new byte[MESSAGE_TAG_SIZE];
                 this.MessageType[0] = 0xFF;
                 this.MessageType[1] = 0x8D;
                 this.MessageType[2] = 0x03;
@@ -1349,7 +1345,7 @@ namespace Veltano.PluManager
                 int i;
 
                 // Don't check the length assuming function receive checked it already
-                for (i = 0; i < 2; offset++, i++) resp.Length[i] = response_array[offset];
+                for (i = 0; i < MESSAGE_LENGTH_SIZE; offset++, i++) resp.Length[i] = response_array[offset];
 
                 // Copy the serial number of the ECR for later use
                 for (i = 0; i < RMP3_Messages.SERIAL_NO_LENGTH; offset++, i++) resp.TerminalSerialNumber[i] = response_array[offset];
@@ -1365,7 +1361,7 @@ namespace Veltano.PluManager
                     }
                 }
 
-                for (i = 0; i < 3; offset++, i++)
+                for (i = 0; i < MESSAGE_TAG_SIZE; offset++, i++)
                 {
                     if (resp.MessageType[i] != response_array[offset])
                     {
