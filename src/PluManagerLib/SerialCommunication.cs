@@ -1732,7 +1732,7 @@ namespace Veltano.PluManager
                 m_low_level_communication.TimeOutOffset = 105000;
                 LowLevelCommunication.ErrorCode error = m_low_level_communication.SendCommand(m_cmd_set_service_info, pluItemsArray, true);
                                 
-                if ((int) error != 0)
+                if (error != LowLevelCommunication.ErrorCode.OK)
                 {
                     CheckError(error);
                     throw new EcrCommunicationException(true, SerialCommunicationRes.SERVICE_INFO_UPLOAD_FAILED, SerialCommunicationRes.CHECK_CONNECTION, "Function: SetServiceInfos() / ErrorCode: " + error.ToString(), error);
