@@ -23,11 +23,11 @@ namespace Veltano.PluManager
         private string nameFilterText;
 
         /// <summary>
-        /// Office codes, kept in the same order as DepName; the code at index i is the code of the
+        /// Office codes, kept in the same order as USnames; the code at index i is the code of the
         /// name at index i. Reordering, inserting or deleting here without the same change in
-        /// DepName pairs codes with the wrong offices.
+        /// USnames pairs codes with the wrong offices.
         /// </summary>
-        private string[] DepCode = new string[] {"0271", "1472", "2472", "1228", "1009", "1011", "2004", "2404",
+        private string[] UScodes = new string[] {"0271", "1472", "2472", "1228", "1009", "1011", "2004", "2404",
       "0405", "2410", "2206", "2209", "2413", "3008", "2417", "2605", "3211", "0611",
       "1610", "1425", "1822", "3216", "1224", "0417", "0809", "1436", "3072", "0471",
       "0671", "0871", "1071", "1271", "1671", "1471", "2471", "1207", "1008", "1010",
@@ -69,10 +69,10 @@ namespace Veltano.PluManager
       "0420", "0619", "2615", "3035", "0814", "0224", "0225", "0226", "0227", "0228",
       "2871", "3271"};
         /// <summary>
-        /// Office names, kept in the same order as DepCode. The filter upper-cases these before
+        /// Office names, kept in the same order as UScodes. The filter upper-cases these before
         /// matching, so their letter case does not affect searching.
         /// </summary>
-        private string[] DepName = new string[] {"Dolnośląski Urząd Skarbowy we Wrocławiu", "Drugi Mazowiecki Urząd Skarbowy w Warszawie",
+        private string[] USnames = new string[] {"Dolnośląski Urząd Skarbowy we Wrocławiu", "Drugi Mazowiecki Urząd Skarbowy w Warszawie",
       "Drugi Śląski Urząd Skarbowy w Bielsku-Białej", "Drugi Urząd Skarbowy Kraków",
       "Drugi Urząd Skarbowy Łódź - Bałuty", "Drugi Urząd Skarbowy Łódź - Górna", "Drugi Urząd Skarbowy w Białymstoku",
       "Drugi Urząd Skarbowy w Bielsku-Białej", "Drugi Urząd Skarbowy w Bydgoszczy", "Drugi Urząd Skarbowy w Częstochowie",
@@ -271,12 +271,12 @@ namespace Veltano.PluManager
 
         private void CollectionViewSource_Filter(object sender, FilterEventArgs e)
         {
-            var USlist = e.Item as USitem;
+            var usItem = e.Item as USitem;
             // The code and the upper-cased name are joined into one string, so a single search box
             // matches either field. For "0271" + "Dolnośląski Urząd Skarbowy we Wrocławiu", typing
             // "0271" matches by code and "wroc" matches because both sides are upper-cased.
-            var t = USlist.UScode + USlist.USname.ToUpper();
-            if (null != USlist)
+            var t = usItem.UScode + usItem.USname.ToUpper();
+            if (null != usItem)
             {
                 // An empty or whitespace-only filter accepts every item; otherwise an item stays
                 // only if the joined text contains the upper-cased filter.
@@ -358,12 +358,12 @@ namespace Veltano.PluManager
         public bool USBase(out List<USitem> usItems)
         {
             usItems = new List<USitem>();
-            // DepCode and DepName are parallel arrays, so entry i of one belongs with entry i of
-            // the other. The loop reads every entry of DepCode, so DepName must hold as many.
+            // UScodes and USnames are parallel arrays, so entry i of one belongs with entry i of
+            // the other. The loop reads every entry of UScodes, so USnames must hold as many.
             // Adding or removing an office means changing both arrays at the same position.
-            for (int i = 0; i < DepCode.Length; i++)
+            for (int i = 0; i < UScodes.Length; i++)
             {
-                usItems.Add(new USitem() { UScode = DepCode[i], USname = DepName[i] });
+                usItems.Add(new USitem() { UScode = UScodes[i], USname = USnames[i] });
             }
             return true;
         }
