@@ -360,6 +360,8 @@ namespace PluManagerLib.Tests
             // Cancelled before its last download; as a cancel or as the read it broke off.
             Assert.Equal(COMMUNICATION_MESSAGE.EXCEPTION, outcome.Message);
             Assert.Null(ecr.RecycleItemsList);
+            // The register still finishes the reply it was sending; let it reach the line first.
+            System.Threading.Thread.Sleep(500);
 
             var other = Register.Connect();
             other.Port = "/dev/ttyUSB-none";
